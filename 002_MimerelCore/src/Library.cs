@@ -99,7 +99,7 @@ public sealed class WindowsUpdateClient:IDisposable
     }
     public async Task<WindowsRelease> Check(CancellationToken cancel=default,bool installed=false)
     {
-        using var response=await Get(installed?"https://updates.example/windows-setup.json":"https://updates.example/windows.json",cancel);if(response.Content.Headers.ContentLength is > 64000)throw new InvalidDataException("Risposta non valida.");await using var stream=await response.Content.ReadAsStreamAsync(cancel);using var output=new MemoryStream();var buffer=new byte[4096];int count;
+        using var response=await Get(installed?"https://updates.example/windows-setup.json":"https://updates.example/windows.json",cancel);if(response.Content.Headers.ContentLength is > 64000)throw new InvalidDataException("Risposta non valida.");using var stream=await response.Content.ReadAsStreamAsync(cancel);using var output=new MemoryStream();var buffer=new byte[4096];int count;
         // Enforces the 64000-byte cap even when Content-Length is absent or understated.
         while((count=await stream.ReadAsync(buffer,cancel))>0){if(output.Length+count>64000)throw new InvalidDataException("Risposta troppo grande.");output.Write(buffer,0,count);}
         var release=JsonSerializer.Deserialize<WindowsRelease>(output.ToArray(),Json)??throw new InvalidDataException("Informazioni mancanti.");release.Validate();return release;
@@ -109,7 +109,7 @@ public sealed class WindowsUpdateClient:IDisposable
         // Re-checked here because the release may not have come from Check.
         release.Validate();
         try{using var response=await Get(release.ExeUrl,cancel);if(response.Content.Headers.ContentLength is long announced&&announced!=release.SizeBytes)throw new InvalidDataException("Download incompleto.");
-            await using(var source=await response.Content.ReadAsStreamAsync(cancel))await using(var output=new FileStream(destination,FileMode.CreateNew,FileAccess.Write,FileShare.None,65536,true)){
+            using(var source=await response.Content.ReadAsStreamAsync(cancel))using(var output=new FileStream(destination,FileMode.CreateNew,FileAccess.Write,FileShare.None,65536,true)){
             using var hash=IncrementalHash.CreateHash(HashAlgorithmName.SHA256);var buffer=new byte[65536];long total=0;int last=-1,count;
             // Size is checked before hashing or writing, so an oversized body stops early.
             // Progress example: 250,000 of 1,000,000 bytes reports 25, and only changes are

@@ -1,5 +1,4 @@
 namespace Mimerel.Core;
-public enum Kind { Live, Movie, Episode, Series }
 /// <summary>
 /// Season 1 and Episode 0 are used when the title carries no episode number.
 /// </summary>

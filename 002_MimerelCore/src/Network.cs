@@ -15,7 +15,7 @@ public static class Net {
   // https to http is refused.
   for(var redirect=0;redirect<6;redirect++){using var request=new HttpRequestMessage(HttpMethod.Get,url);request.Headers.UserAgent.ParseAdd("Mimerel/0.1.0");using var response=await client.SendAsync(request,HttpCompletionOption.ResponseHeadersRead);var code=(int)response.StatusCode;if(code is>=300 and<400&&response.Headers.Location is{} location_){var next=new Uri(url,location_);if(!Util.Web(next.AbsoluteUri)||url.Scheme=="https"&&next.Scheme!="https")throw new("Reindirizzamento non sicuro.");url=next;continue;}if(!response.IsSuccessStatusCode)throw new("Il server ha rifiutato la richiesta. Verifica indirizzo e credenziali.");
    // Content-Length may be absent or wrong, so the byte count is also checked while reading.
-   if(response.Content.Headers.ContentLength>limit)throw new("Risposta troppo grande.");await using var stream=await response.Content.ReadAsStreamAsync();using var output=new MemoryStream();var buffer=new byte[65536];int read;while((read=await stream.ReadAsync(buffer))>0){if(output.Length+read>limit)throw new("Risposta troppo grande.");output.Write(buffer,0,read);}return output.ToArray();}
+   if(response.Content.Headers.ContentLength>limit)throw new("Risposta troppo grande.");using var stream=await response.Content.ReadAsStreamAsync();using var output=new MemoryStream();var buffer=new byte[65536];int read;while((read=await stream.ReadAsync(buffer))>0){if(output.Length+read>limit)throw new("Risposta troppo grande.");output.Write(buffer,0,read);}return output.ToArray();}
   throw new("Troppi reindirizzamenti.");
  }
  /// <summary>
