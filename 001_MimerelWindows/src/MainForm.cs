@@ -4,7 +4,7 @@ using LibVLCSharp.Shared;
 using LibVLCSharp.WinForms;
 using Mimerel.Core;
 namespace Mimerel.Windows;
-public sealed class MainForm : Form {
+public sealed partial class MainForm : Form {
     static readonly Color Orange=Color.FromArgb(255,121,46), Base=Color.FromArgb(17,18,23), Surface=Color.FromArgb(26,27,33), Muted=Color.FromArgb(164,166,178), Border=Color.FromArgb(43,44,53);
     readonly Store store=new();
     readonly LibVLC vlc=new("--no-video-title-show","--no-osd","--no-snapshot-preview","--avcodec-hw=any");

@@ -46,9 +46,10 @@ public sealed class Store
 {
     public State State {get;set;} = new();public Guide Guide {get;set;} = new();public string Folder{get;}
     private readonly object gate=new();
+    public static string Home=>Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"Syverix","Mimerel");
     public Store(string? folder=null)
     {
-        Folder=folder??Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"Syverix","Mimerel");Directory.CreateDirectory(Folder);
+        Folder=folder??Home;Directory.CreateDirectory(Folder);
         State=Read<State>("library.json")??new();Guide=Read<Guide>("guide.json")??new();
     }
     /// <summary>
