@@ -65,7 +65,7 @@ public sealed partial class MainForm : Form {
         channels.SelectionChanged+=(_,_)=>{if(!renderingChannels&&channels.CurrentRow?.Tag is Entry preview)ShowGuide(preview);};
         channels.CellPainting+=PaintChannel;channels.CellClick+=ChannelClick;channels.KeyDown+=(_,e)=>{if(e.KeyCode==Keys.Enter&&channels.CurrentRow?.Tag is Entry entry){Play(entry);e.Handled=true;}};content.Controls.Add(channels);channels.BringToFront();
         posters.Dock=DockStyle.Fill;posters.AutoScroll=true;posters.Padding=new Padding(12);posters.BackColor=Base;content.Controls.Add(posters);posters.BringToFront();
-        content.Controls.Add(catalogHero);catalogHero.BringToFront();
+        content.Controls.Add(catalogHero);catalogHero.BringToFront();posters.BringToFront();
         catalogHero.Controls.Add(catalogHeroText);catalogHero.Controls.Add(catalogHeroImage);
         catalogHeroText.Font=new Font(Font.FontFamily,14,FontStyle.Bold);
         guideDetailHost.Dock=DockStyle.Bottom;
