@@ -1,4 +1,4 @@
-// Stand-in for an Xtream Codes IPTV provider, which can't be had here: it answers the calls that
+// Stand-in for an Xtream IPTV provider, which can't be had here: it answers the calls that
 // Mimerel's core makes (player_api.php, get.php, xmltv.php and the stream paths) from catalog.json,
 // and serves the media file given on its command line for every stream.
 // Run: dotnet run --project stubs/XtreamServer -- --urls http://127.0.0.1:8080 --media clip.mp4 [--catalog catalog.json]
