@@ -6,7 +6,7 @@ class MimerelButton:Button
     public bool Primary{get=>primary;set{primary=value;Restyle();}}
     public bool Selected{get=>selected;set{selected=value;Restyle();}}
     public MimerelButton(){FlatStyle=FlatStyle.Flat;FlatAppearance.BorderSize=0;Height=44;Margin=new Padding(3,4,3,4);Cursor=Cursors.Hand;Restyle();}
-    void Restyle(){BackColor=primary?Theme.Orange:selected?Color.FromArgb(61,39,28):Theme.Raised;ForeColor=primary?Color.Black:selected?Theme.Orange:Color.WhiteSmoke;FlatAppearance.MouseOverBackColor=primary?Color.FromArgb(255,145,82):Color.FromArgb(48,49,58);}
+    void Restyle(){BackColor=primary?Theme.Orange:selected?Theme.Chosen:Theme.Raised;ForeColor=primary?Color.Black:selected?Theme.Orange:Color.WhiteSmoke;FlatAppearance.MouseOverBackColor=primary?Color.FromArgb(255,145,82):Color.FromArgb(48,49,58);}
 }
 /// <summary>The drop-down list of categories.</summary>
 class CategoryPicker:ComboBox
