@@ -265,12 +265,12 @@ public sealed partial class MainForm : Form {
     }
     void RenderPosters(List<Entry> entries)
     {
-        posters.SuspendLayout();foreach(Control c in posters.Controls)c.Dispose();posters.Controls.Clear();
+        var scroll=posters.AutoScrollPosition;posters.AutoScrollPosition=Point.Empty;posters.SuspendLayout();foreach(var c in posters.Controls.Cast<Control>().ToList())c.Dispose();posters.Controls.Clear();
         if(selectedSeries!=null)posters.Controls.Add(Button("‹ Tutte le serie",()=>Choose(Kind.Series),false,174));
         foreach(var e in entries.Take(posterLimit))
         {
             var card=new PosterCard{Width=192,Height=324,BackColor=Surface,Margin=new Padding(9),Cursor=Cursors.Hand};
-            var cover=new PictureBox{Dock=DockStyle.Top,Height=252,SizeMode=PictureBoxSizeMode.Zoom,BackColor=Color.FromArgb(31,32,40),Image=images.GetValueOrDefault(e.Logo)};
+            var cover=new PictureBox{Dock=DockStyle.Top,Height=252,SizeMode=PictureBoxSizeMode.Zoom,BackColor=Color.FromArgb(31,32,40),Image=images.GetValueOrDefault(e.Logo),Tag=e.Logo};
             // Position above zero means resumable. Position 0 with a known duration is what
             // SaveProgress leaves for a finished item.
             var label=TextLabel((e.Kind==Kind.Episode?$"S{e.Season} E{e.Episode} · ":"")+e.Title,10,FontStyle.Bold);label.Dock=DockStyle.Fill;label.Padding=new Padding(9);var mark=store.State.Marks.GetValueOrDefault(e.Id);if(mark?.Position>0)label.Text+="\n↶ Riprendi · "+Util.Time(mark.Position);else if(mark?.Duration>0)label.Text+="\n✓ Visto";
@@ -288,13 +288,13 @@ public sealed partial class MainForm : Form {
                 // highlight is kept while the pointer is still inside the card.
                 part.MouseLeave+=(_,_)=>{if(!card.RectangleToScreen(card.ClientRectangle).Contains(Cursor.Position))card.BackColor=Surface;};
             }
-            // The callback may run after a later Render has replaced the cards, so it checks that
-            // the cover still exists.
-            posters.Controls.Add(card);LoadImage(e.Logo,()=>{if(!cover.IsDisposed&&images.TryGetValue(e.Logo,out var image))cover.Image=image;});
+            // The callback may run after a later Render has replaced the cards, so it fills the
+            // covers on screen that carry this address.
+            posters.Controls.Add(card);LoadImage(e.Logo,()=>{foreach(var shown in posters.Controls.OfType<PosterCard>().SelectMany(c=>c.Controls.OfType<PictureBox>()).Where(p=>Equals(p.Tag,e.Logo)))shown.Image=images[e.Logo];});
         }
         // Cards are shown in pages of 120. This button grows the limit and re-renders.
         if(entries.Count>posterLimit)posters.Controls.Add(Button("Mostra altri",()=>{posterLimit+=120;Render();},false,174));
-        posters.ResumeLayout();
+        posters.ResumeLayout();posters.AutoScrollPosition=new Point(-scroll.X,-scroll.Y);
     }
     async void OpenEntry(Entry e)
     {
