@@ -11,7 +11,7 @@ public sealed partial class MainForm : Form {
     readonly MediaPlayer player;
     readonly VideoView video;
     readonly ContextMenuStrip tracksMenu; readonly Panel catalogHero=new(){Height=140,Dock=DockStyle.Top,BackColor=Surface}; readonly Label catalogHeroText=new(){Dock=DockStyle.Fill,Padding=new Padding(16),ForeColor=Color.WhiteSmoke,AutoEllipsis=true}; readonly PictureBox catalogHeroImage=new(){Dock=DockStyle.Right,Width=180,SizeMode=PictureBoxSizeMode.Zoom};
-    readonly Panel sidebar=new(),browser=new(),stage=new(),playerPanel=new(),videoArea=new(),playerHeader=new(),controls=new(),epgPanel=new();
+    readonly Panel sidebar=new(),railSpace=new(){Dock=DockStyle.Left,Width=76},browser=new(),stage=new(),playerPanel=new(),videoArea=new(),playerHeader=new(),controls=new(),epgPanel=new();
     readonly SplitContainer split=new();
     readonly DataGridView channels=new(); readonly FlowLayoutPanel posters=new();
     readonly FlowLayoutPanel actions=new(); readonly TextBox search=new(); readonly CategoryPicker groups=new(); readonly Label browserTitle=new();
@@ -36,7 +36,7 @@ public sealed partial class MainForm : Form {
         // LibVLC's own keyboard and mouse handling is turned off so the form's shortcuts and
         // double-click on the video apply instead.
         player.EnableKeyInput=false;player.EnableMouseInput=false;
-        Controls.Add(new Panel{Dock=DockStyle.Left,Width=76});
+        Controls.Add(railSpace);
         // The sidebar is not docked. It floats over the fixed 76 px placeholder, so widening it to
         // 212 px overlays the browser instead of reflowing it.
         sidebar.Dock=DockStyle.None;sidebar.Width=76;sidebar.Anchor=AnchorStyles.Top|AnchorStyles.Left|AnchorStyles.Bottom;sidebar.Height=ClientSize.Height;sidebar.BackColor=Surface;sidebar.Padding=new Padding(14);Controls.Add(sidebar);
@@ -412,7 +412,7 @@ public sealed partial class MainForm : Form {
             // Border, state and bounds are saved first so leaving fullscreen can restore them. The
             // state is set to Normal before Bounds, because a maximized window would ignore the
             // new bounds.
-            oldBorder=FormBorderStyle;oldState=WindowState;oldBounds=Bounds;full=true;sidebar.Visible=false;split.Panel1Collapsed=true;playerHeader.Visible=false;controls.Visible=false;
+            oldBorder=FormBorderStyle;oldState=WindowState;oldBounds=Bounds;full=true;sidebar.Visible=railSpace.Visible=false;split.Panel1Collapsed=true;playerHeader.Visible=false;controls.Visible=false;
             FormBorderStyle=FormBorderStyle.None;WindowState=FormWindowState.Normal;Bounds=Screen.FromControl(this).Bounds;
             videoArea.BringToFront();videoArea.PerformLayout();
             player.AspectRatio=null;player.CropGeometry=null;player.Scale=0;lastMovement=DateTime.Now;PositionOverlay();overlay.Show(this);
@@ -421,7 +421,7 @@ public sealed partial class MainForm : Form {
         {
             // Bounds are restored before the state, so a previously maximized window comes back
             // maximized over its old normal bounds.
-            overlay.Hide();full=false;FormBorderStyle=oldBorder;Bounds=oldBounds;WindowState=oldState;sidebar.Visible=true;split.Panel1Collapsed=false;playerHeader.Visible=controls.Visible=true;
+            overlay.Hide();full=false;FormBorderStyle=oldBorder;Bounds=oldBounds;WindowState=oldState;sidebar.Visible=railSpace.Visible=true;split.Panel1Collapsed=false;playerHeader.Visible=controls.Visible=true;
             videoArea.PerformLayout();player.Scale=0;
         }
     }
