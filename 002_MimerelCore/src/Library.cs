@@ -94,7 +94,7 @@ public sealed class WindowsUpdateClient:IDisposable
             // info. A relative Location resolves against the current URI. A 3xx without Location
             // fails in EnsureSuccessStatusCode.
             if(response.StatusCode is >=HttpStatusCode.MultipleChoices and <HttpStatusCode.BadRequest&&response.Headers.Location is {} next){var target=new Uri(uri,next);response.Dispose();if(target.Scheme!="https"||target.Host!="updates.example"||target.UserInfo.Length>0)throw new InvalidDataException("Reindirizzamento dell’aggiornamento non valido.");uri=target;continue;}
-            response.EnsureSuccessStatusCode();return response;
+            if(!response.IsSuccessStatusCode)using(response)response.EnsureSuccessStatusCode();return response;
         }
         throw new IOException("Troppi reindirizzamenti.");
     }
