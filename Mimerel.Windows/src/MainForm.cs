@@ -23,7 +23,7 @@ public sealed partial class MainForm : Form {
     readonly Dictionary<string,Image> images=new(); readonly HashSet<string> fetching=new(); readonly SemaphoreSlim imageGate=new(4);
     int posterLimit=120; Entry? current; Kind section=Kind.Channel; bool resumeOnly,favourites,busy,closing,seeking,full; DateTimeOffset anchor=DateTimeOffset.Now; DateTime lastSave=DateTime.MinValue,lastMovement=DateTime.Now; Point lastMouse; FormBorderStyle oldBorder; FormWindowState oldState; Rectangle oldBounds; string? selectedSeries; CancellationTokenSource imagesCancel=new();
     int recoveries;DateTime lastAdvance=DateTime.Now;long lastTime=-1;
-    bool renderingChannels;
+    bool renderingChannels,volumePending;
     float DpiScale=>DeviceDpi/96.0F;
     /// <summary>
     /// Converts 96-DPI units to the current DPI. Example: 108 at 144 DPI gives 162.
@@ -123,6 +123,10 @@ public sealed partial class MainForm : Form {
         // and episodes, the end of playback marks the item finished. For live channels, the end is
         // treated as a dropped stream and restarted.
         player.EndReached+=(_,_)=>UI(()=>{if(current?.Kind!=Kind.Channel){SaveProgress(true);status.Text="Riproduzione terminata";}else Recover();});player.EncounteredError+=(_,_)=>UI(()=>status.Text="Il video non è disponibile. Riprova il canale.");
+        // libvlc makes the audio output of new media after Play has returned. The output reports its
+        // level just before the player hands it out, so from that report ApplyVolume is tried every
+        // 10 ms for up to half a second.
+        player.VolumeChanged+=(_,e)=>{if(e.Volume>=0)UI(async()=>{for(var i=0;i<50&&!closing&&volumePending&&player.Volume<0;i++)await Task.Delay(10);ApplyVolume();});};
         // Outside fullscreen, the rail expands while the pointer is over it or focus is inside it.
         timer.Tick+=(_,_)=>{TickPlayer();if(!full){var pointerInside=sidebar.RectangleToScreen(sidebar.ClientRectangle).Contains(Cursor.Position)||sidebar.ContainsFocus;SetRail(pointerInside);}};
         SetRail(false);sidebar.BringToFront();timer.Start();
@@ -342,10 +346,16 @@ public sealed partial class MainForm : Form {
         // the user's locale. A null position resumes from the stored mark, and 0 starts from the
         // beginning.
         if(e.Kind!=Kind.Channel){var start=position??store.State.Marks.GetValueOrDefault(e.Id)?.Position??0;if(start>0)media.AddOption(":start-time="+start.ToString(CultureInfo.InvariantCulture));}
-        // Volume is applied after Play, on the player that is now running the new media.
-        player.AspectRatio=null;player.CropGeometry=null;player.Scale=0;player.Play(media);player.Volume=volume.Value;lastAdvance=DateTime.Now;lastTime=-1;channels.Invalidate();
+        // Volume is applied after Play, once the player has the audio output of the new media.
+        player.AspectRatio=null;player.CropGeometry=null;player.Scale=0;player.Play(media);volumePending=true;lastAdvance=DateTime.Now;lastTime=-1;channels.Invalidate();
     }
     void Stop(){SaveProgress();player.Stop();status.Text="Riproduzione interrotta";}
+    /// <summary>
+    /// Applies the slider's value once to the audio output of the media that Play started, when that
+    /// output reports its level or at the latest on the next tick. Until libvlc hands the output out,
+    /// Volume reads -1 and a level set is lost.
+    /// </summary>
+    void ApplyVolume(){if(!closing&&volumePending&&player.Volume>=0){volumePending=false;player.Volume=volume.Value;}}
     /// <summary>
     /// A position within 15 seconds of the end, or a real end of playback, is stored as 0 with the
     /// duration kept. The cards read that as "watched". Example: length 5400 s and position 5390 s
@@ -363,6 +373,7 @@ public sealed partial class MainForm : Form {
     void TickPlayer()
     {
         if(closing)return;
+        ApplyVolume();
         // With the 400 ms timer, progress is written about every five seconds while something
         // plays.
         if(DateTime.Now-lastSave>TimeSpan.FromSeconds(5)){SaveProgress();lastSave=DateTime.Now;}
