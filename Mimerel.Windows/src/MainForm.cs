@@ -126,7 +126,7 @@ public sealed partial class MainForm : Form {
         // libvlc makes the audio output of new media after Play has returned. The output reports its
         // level just before the player hands it out, so from that report ApplyVolume is tried every
         // 10 ms for up to half a second.
-        player.VolumeChanged+=(_,e)=>{if(e.Volume>=0)UI(async()=>{for(var i=0;i<50&&!closing&&volumePending&&player.Volume<0;i++)await Task.Delay(10);ApplyVolume();});};
+        player.VolumeChanged+=(_,e)=>{if(e.Volume>=0)UI(async()=>{for(var i=0;!ApplyVolume()&&i<50;i++)await Task.Delay(10);});};
         // Outside fullscreen, the rail expands while the pointer is over it or focus is inside it.
         timer.Tick+=(_,_)=>{TickPlayer();if(!full){var pointerInside=sidebar.RectangleToScreen(sidebar.ClientRectangle).Contains(Cursor.Position)||sidebar.ContainsFocus;SetRail(pointerInside);}};
         SetRail(false);sidebar.BringToFront();timer.Start();
@@ -353,9 +353,9 @@ public sealed partial class MainForm : Form {
     /// <summary>
     /// Applies the slider's value once to the audio output of the media that Play started, when that
     /// output reports its level or at the latest on the next tick. Until libvlc hands the output out,
-    /// Volume reads -1 and a level set is lost.
+    /// Volume reads -1 and a level set is lost. True once nothing is left to apply.
     /// </summary>
-    void ApplyVolume(){if(!closing&&volumePending&&player.Volume>=0){volumePending=false;player.Volume=volume.Value;}}
+    bool ApplyVolume(){if(!closing&&volumePending&&player.Volume>=0){volumePending=false;player.Volume=volume.Value;}return closing||!volumePending;}
     /// <summary>
     /// A position within 15 seconds of the end, or a real end of playback, is stored as 0 with the
     /// duration kept. The cards read that as "watched". Example: length 5400 s and position 5390 s
